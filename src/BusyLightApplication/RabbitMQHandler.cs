@@ -158,7 +158,7 @@ namespace BusyLightApplication
             {
                 if (deliverEvent.RoutingKey.ToLower().Contains("dnd"))
                 {
-                    var dndStatus = JsonConvert.DeserializeObject<EmployeeDndStatus>(Encoding.UTF8.GetString(deliverEvent.Body));
+                    var dndStatus = JsonConvert.DeserializeObject<EmployeeDndStatus>(Encoding.UTF8.GetString(deliverEvent.Body.ToArray()));
                     if(string.Equals(dndStatus.ContactId, key.GetValue("employeeId").ToString()))
                     {
                         dnD = dndStatus.DnDStatus;
@@ -184,7 +184,7 @@ namespace BusyLightApplication
                 else
                 {
                     if(dnD) return;
-                    var employeeEvent = JsonConvert.DeserializeObject<EmployeeStatusChangeEvent>(Encoding.UTF8.GetString(deliverEvent.Body));
+                    var employeeEvent = JsonConvert.DeserializeObject<EmployeeStatusChangeEvent>(Encoding.UTF8.GetString(deliverEvent.Body.ToArray()));
                     if (employeeEvent.EmployeeId == int.Parse(key.GetValue("employeeId").ToString()))
                     {
                         switch (employeeEvent.Status)

@@ -1,0 +1,8 @@
+namespace BusyLightApplication.Models
+{
+    public class EmployeeDndStatus
+    {
+        public string ContactId { get; set; }
+        public bool DnDStatus { get; set; }
+    }
+}

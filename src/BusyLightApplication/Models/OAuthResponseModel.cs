@@ -1,0 +1,7 @@
+namespace BusyLightApplication.Models
+{
+    public class OAuthResponseModel
+    {
+        public string Id { get; set; }
+    }
+}
