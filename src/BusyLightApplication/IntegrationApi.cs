@@ -19,13 +19,14 @@ namespace BusyLightApplication
         private RabbitMQHandler rabbitMQHandler;
         private AesEncryptionUtility aesEncryptionUtility;
         private RegistryKey key;
-        private const string apiBase = "https://public.selmetro.example";
+        private readonly string apiBase;
         public IntegrationApi()
         {
             httpClient = new HttpClient();
             rabbitMQHandler = new RabbitMQHandler();
             aesEncryptionUtility = new AesEncryptionUtility();
             key = RegistryKeyUtility.SetRegistryKey();
+            apiBase = key.GetValue("apiBase", "https://public.selmetro.example").ToString();
         }
 
         public RabbitMQModel AdLogin(string oid = null, Guid clientId = new Guid())
