@@ -50,7 +50,7 @@ namespace BusyLightApplication
                 var loginResponseModel = JsonConvert.DeserializeObject<LoginResponseModel>(jsonString);
                 key.SetValue("accessToken", loginResponseModel.AccessToken);
                 key.SetValue("refreshToken", loginResponseModel.RefreshToken);
-                key.SetValue("EmployeeId", loginResponseModel.EmployeeId);
+                key.SetValue("employeeId", loginResponseModel.EmployeeId);
                 key.SetValue("ClientId", adLoginRequestModel.ClientId);
                 key.SetValue("AdLogin", true);
                 return GetRabbitInfo();

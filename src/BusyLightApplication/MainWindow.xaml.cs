@@ -240,9 +240,9 @@ namespace BusyLightApplication
 
             for (int i = 0; i < (notifyIcon.ContextMenuStrip.Items[1] as ToolStripMenuItem).DropDownItems.Count; i++)
             {
-                if (key.GetValue("busylightVolume") == null || String.IsNullOrEmpty(key.GetValue("busylightVolume").ToString()))
+                if (key.GetValue("busyLightVolume") == null || String.IsNullOrEmpty(key.GetValue("busyLightVolume").ToString()))
                 {
-                    key.SetValue("busylightVolume", "Mute", RegistryValueKind.String);
+                    key.SetValue("busyLightVolume", "Mute", RegistryValueKind.String);
                 }
                 switch (key.GetValue("busyLightVolume").ToString())
                 {
@@ -565,7 +565,7 @@ namespace BusyLightApplication
         }
         private void Login_Click(object sender, RoutedEventArgs e)
         {
-            if (key.GetValue("ClientId") == null || string.IsNullOrEmpty(key.GetValue("ClientID").ToString()))
+            if (key.GetValue("ClientId") == null || string.IsNullOrEmpty(key.GetValue("ClientId").ToString()))
             {
                 key.SetValue("ClientId", "00000000-0000-0000-0000-000000000000", RegistryValueKind.String);
             }
