@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -64,6 +66,10 @@ namespace BusyLightApplication.Tests
             var storedPassword = key.GetValue("password").ToString();
             Assert.NotEqual(Password, storedPassword);
             Assert.Equal(Password, new AesEncryptionUtility().DecryptPassword(storedPassword));
+            // The key beside the password is stored protected, so the registry's values alone don't decrypt it.
+            var storedKey = Convert.FromBase64String(key.GetValue("aesKey").ToString());
+            var data = Convert.FromBase64String(storedPassword);
+            Assert.ThrowsAny<CryptographicException>(() => Aes.Create().CreateDecryptor(storedKey, data.Take(16).ToArray()).TransformFinalBlock(data, 16, data.Length - 16));
         }
 
         [Fact]

@@ -11,16 +11,17 @@ namespace BusyLightApplication.Utillies
 
         public AesEncryptionUtility()
         {
-            // The key is made once and kept in the program's registry key, so that a later run can decrypt what this one stores.
+            // The key is made once and kept in the program's registry key, protected for this Windows user (DPAPI),
+            // so that a later run can decrypt what this one stores and the registry alone doesn't give the password.
             var key = RegistryKeyUtility.SetRegistryKey();
             if (key.GetValue("aesKey") == null)
             {
                 using (var aes = Aes.Create())
                 {
-                    key.SetValue("aesKey", Convert.ToBase64String(aes.Key));
+                    key.SetValue("aesKey", Convert.ToBase64String(ProtectedData.Protect(aes.Key, null, DataProtectionScope.CurrentUser)));
                 }
             }
-            aesKey = Convert.FromBase64String(key.GetValue("aesKey").ToString());
+            aesKey = ProtectedData.Unprotect(Convert.FromBase64String(key.GetValue("aesKey").ToString()), null, DataProtectionScope.CurrentUser);
         }
 
         public string EncryptPassword(string password)
