@@ -458,13 +458,13 @@ namespace BusyLightApplication
                         if (((int)status) > 0)
                         {
                             SetCheckmark(status);
-                            GetStatus(status);
+                            ApplyStaticStatus(status);
                             RabbitMQHandler.IsStatic = true;
                         }
                         else
                         {
                             SetCheckmark(BusyLightStaticStatus.Automatic);
-                            GetStatus(BusyLightStaticStatus.Automatic);
+                            ApplyStaticStatus(BusyLightStaticStatus.Automatic);
                         }
 
                         var result = integrationApi.AdLogin(oidRegistry.ToString(), clientGuid);
@@ -498,11 +498,11 @@ namespace BusyLightApplication
                     if (((int)status) > 0)
                     {
                         SetCheckmark(status);
-                        GetStatus(status);
+                        ApplyStaticStatus(status);
                     }
                     else
                     {
-                        GetStatus(BusyLightStaticStatus.Automatic);
+                        ApplyStaticStatus(BusyLightStaticStatus.Automatic);
                         SetCheckmark(BusyLightStaticStatus.Automatic);
                     }
 
@@ -518,7 +518,7 @@ namespace BusyLightApplication
                 }
             }
         }
-        private void GetStatus(BusyLightStaticStatus status)
+        private void ApplyStaticStatus(BusyLightStaticStatus status)
         {
             var busyLightApi = new BusyLightApi();
             switch (status)
@@ -576,7 +576,7 @@ namespace BusyLightApplication
                 LoginSuccess(result.EventUser, result.EventPassword, result.EventSource, result.EventPort, result.EventVHost, result.EventUser, result.ExchangeTopic);
                 notifyIcon.ContextMenuStrip.Items[0].Text = "Log ud";
                 notifyIcon.ContextMenuStrip.Items[1].Visible = true;
-                GetStatus(BusyLightStaticStatus.Automatic);
+                ApplyStaticStatus(BusyLightStaticStatus.Automatic);
                 SetCheckmark(BusyLightStaticStatus.Automatic);
                 key.SetValue("status", "automatic", RegistryValueKind.String);
                 loginErrorMessage.Text = "";
@@ -728,7 +728,7 @@ namespace BusyLightApplication
                     key.SetValue("Oid", result);
                     key.SetValue("ClientId", clientId, RegistryValueKind.String);
                     key.SetValue("status", "automatic", RegistryValueKind.String);
-                    GetStatus(BusyLightStaticStatus.Automatic);
+                    ApplyStaticStatus(BusyLightStaticStatus.Automatic);
                     SetCheckmark(BusyLightStaticStatus.Automatic);
                     LoginSuccess(response.EventUser, response.EventPassword, response.EventSource, response.EventPort, response.EventVHost, response.EventUser, response.ExchangeTopic);
                     notifyIcon.ContextMenuStrip.Items[0].Text = "Log ud";
