@@ -318,7 +318,7 @@ namespace BusyLightApplication
             {
                 ((ToolStripMenuItem)(notifyIcon.ContextMenuStrip.Items[1] as ToolStripMenuItem).DropDownItems[i]).Checked = false;
             }
-            switch (menuItem.Text.ToString())
+            switch (menuItem.Text)
             {
                 case "Høj":
                     ((ToolStripMenuItem)(notifyIcon.ContextMenuStrip.Items[1] as ToolStripMenuItem).DropDownItems[0]).Checked = true;
@@ -569,7 +569,7 @@ namespace BusyLightApplication
             {
                 key.SetValue("ClientId", "00000000-0000-0000-0000-000000000000", RegistryValueKind.String);
             }
-            var result = integrationApi.Login(usernameInput.Text.Trim(), passwordInput.Password.ToString().Trim(), new Guid(key.GetValue("ClientId").ToString()));
+            var result = integrationApi.Login(usernameInput.Text.Trim(), passwordInput.Password.Trim(), new Guid(key.GetValue("ClientId").ToString()));
 
             if (result != null)
             {
@@ -713,11 +713,9 @@ namespace BusyLightApplication
             {
                 key.SetValue("ClientId", "00000000-0000-0000-0000-000000000000", RegistryValueKind.String);
             }
-            IPublicClientApplication publicClientApp = PublicClientApp;
             try
             {
-                AuthenticationResult authResult;
-                authResult = await publicClientApp.AcquireTokenInteractive(_scopes).ExecuteAsync();
+                var authResult = await PublicClientApp.AcquireTokenInteractive(_scopes).ExecuteAsync();
                 var result = await GetHttpContentWithToken(graphAPIEndpoint, authResult.AccessToken);
                 var clientId = new Guid(key.GetValue("ClientId").ToString());
 
@@ -760,16 +758,14 @@ namespace BusyLightApplication
         public async Task<string> GetHttpContentWithToken(string url, string token)
         {
             var httpClient = new HttpClient();
-            HttpResponseMessage response;
             try
             {
-                var request = new HttpRequestMessage(System.Net.Http.HttpMethod.Get, url);
+                var request = new HttpRequestMessage(HttpMethod.Get, url);
                 //Add the token in Authorization header
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-                response = await httpClient.SendAsync(request);
+                var response = await httpClient.SendAsync(request);
                 var content = await response.Content.ReadAsStringAsync();
-                var OAuth = JsonConvert.DeserializeObject<OAuthResponseModel>(content);
-                return OAuth.Id;
+                return JsonConvert.DeserializeObject<OAuthResponseModel>(content).Id;
             }
             catch (Exception ex)
             {
