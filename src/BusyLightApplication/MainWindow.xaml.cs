@@ -406,17 +406,17 @@ namespace BusyLightApplication
             switch (staticStatusObject)
             {
                 case "Automatic":
-                    return 0;
+                    return (int)BusyLightStaticStatus.Automatic;
                 case "Off":
-                    return 1;
+                    return (int)BusyLightStaticStatus.Off;
                 case "Green":
-                    return 2;
+                    return (int)BusyLightStaticStatus.Green;
                 case "Yellow":
-                    return 3;
+                    return (int)BusyLightStaticStatus.Yellow;
                 case "Red":
-                    return 4;
+                    return (int)BusyLightStaticStatus.Red;
                 default:
-                    return 0;
+                    return (int)BusyLightStaticStatus.Automatic;
             }
         }
 
@@ -455,7 +455,7 @@ namespace BusyLightApplication
                     try
                     {
 
-                        if (((int)status) > 0)
+                        if (status > BusyLightStaticStatus.Automatic)
                         {
                             SetCheckmark(status);
                             ApplyStaticStatus(status);
@@ -495,7 +495,7 @@ namespace BusyLightApplication
                     var password = aesEncryptionUtility.DecryptPassword(key.GetValue("password").ToString());
                     var result = integrationApi.Login(key.GetValue("username").ToString(), password, new Guid(key.GetValue("ClientId").ToString()));
 
-                    if (((int)status) > 0)
+                    if (status > BusyLightStaticStatus.Automatic)
                     {
                         SetCheckmark(status);
                         ApplyStaticStatus(status);
